@@ -159,7 +159,7 @@ internal sealed class PlayerNavMesh
             // ignored.
             if (_buildOp != op) return; // a Reset/rebuild happened meanwhile
             // a build that produced nothing near the player counts as failed.
-            if (NavMesh.SamplePosition(origin, out _, 10f, Filter))
+            if (NavMesh.SamplePosition(origin, out var _, 10f, Filter))
             {
                 // Success requires a surface point for this agent within 10 m of the origin
                 // captured when StartBuild was called.
