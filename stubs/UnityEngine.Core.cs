@@ -89,8 +89,10 @@ namespace UnityEngine
             else if (obj is Component comp) comp.gameObject.components.Remove(comp);
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-            => GameObject.all.SelectMany(g => g.components).OfType<T>().FirstOrDefault();
+        public static T FindObjectOfType<T>() where T : Object => All<T>().FirstOrDefault();
+
+        /// <summary>Every component of type T in the scene.</summary>
+        internal static List<T> All<T>() => GameObject.all.SelectMany(g => g.components.OfType<T>()).ToList();
 
         public static bool operator ==(Object a, Object b)
             => a is null || a.destroyed ? b is null || b.destroyed : ReferenceEquals(a, b);

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
+using CapsulePath.Example;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -15,7 +16,7 @@ public class PlayerNavMeshTests
     private PlayerNavMesh Build(params string[] scene)
     {
         FrameDriver.Reset();
-        foreach (var line in scene) SceneItems.Add(line);
+        foreach (var line in scene) Host.AddCollider(line.Split(' '));
         var nav = new PlayerNavMesh();
         nav.StartBuild(Vector3.zero, _log.Add);
         return nav;

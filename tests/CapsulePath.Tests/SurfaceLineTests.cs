@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.AI;
+using CapsulePath.Example;
 using Xunit;
 
 namespace CapsulePath.Tests;
@@ -11,7 +12,7 @@ public class SurfaceLineTests
     private static SurfaceLine.NavSampler Scene(params string[] scene)
     {
         FrameDriver.Reset();
-        foreach (var line in scene) SceneItems.Add(line);
+        foreach (var line in scene) Host.AddCollider(line.Split(' '));
         var nav = new PlayerNavMesh();
         nav.StartBuild(Vector3.zero, null);
         FrameDriver.Step();
