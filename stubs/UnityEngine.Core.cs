@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's math (Vector3, Mathf, Bounds, Rect), KeyCode and object model
+// Stand-in for UnityEngine's math (Vector3, Mathf, Bounds), KeyCode and object model
 // (Object, GameObject, Component, Transform, Behaviour, MonoBehaviour).
 using System;
 using System.Collections.Generic;
