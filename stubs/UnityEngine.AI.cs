@@ -141,7 +141,8 @@ namespace UnityEngine.AI
                 {
                     if (src.shape == NavMeshBuildSourceShape.Box)
                     {
-                        Vector3 lo = ((Collider)src.component).bounds.min, hi = ((Collider)src.component).bounds.max;
+                        var box = ((Collider)src.component).bounds;
+                        Vector3 lo = box.min, hi = box.max;
                         Vector3 p00 = new Vector3(lo.x, hi.y, lo.z), p01 = new Vector3(lo.x, hi.y, hi.z),
                                 p11 = hi, p10 = new Vector3(hi.x, hi.y, lo.z);
                         data.faces.Add((p00, p01, p11));
