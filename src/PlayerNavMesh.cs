@@ -97,8 +97,8 @@ internal sealed class PlayerNavMesh
             new List<NavMeshBuildMarkup>(), sources);
         // Door sources are removed before the trigger/dynamic pass, so a door collider is counted
         // only in the first tally.
-        int restDropped = RemoveDynamicDoorSources(sources);
-        int exDropped = sources.RemoveAll(IsTriggerOrDynamic);
+        int doorsDropped = RemoveDynamicDoorSources(sources);
+        int triggersDropped = sources.RemoveAll(IsTriggerOrDynamic);
         // With nothing left to bake, no data is created and no flag is set, so a later StartBuild,
         // for example from another origin, can try again.
         if (sources.Count == 0)
@@ -106,9 +106,9 @@ internal sealed class PlayerNavMesh
             log?.Invoke("player NavMesh: no geometry collected, keeping the game mesh");
             return;
         }
-        if (restDropped > 0 || exDropped > 0)
-            log?.Invoke($"player NavMesh: excluded {restDropped} dynamic door collider(s), "
-                      + $"{exDropped} trigger/dynamic collider(s)");
+        if (doorsDropped > 0 || triggersDropped > 0)
+            log?.Invoke($"player NavMesh: excluded {doorsDropped} dynamic door collider(s), "
+                      + $"{triggersDropped} trigger/dynamic collider(s)");
 
         // Mesh-backed sources must be CPU-readable for the async build to bake them.
         // Read any unreadable mesh back through its GPU buffers into a readable copy,
