@@ -244,9 +244,9 @@ public static class SurfaceLine
         {
             // The floor ray runs from 0.4 m above the point to 1 m below it; a point with no floor
             // there is left unchanged.
-            var s = smoothed[i]; bool under = FloorAt(s, s.y, out var rf, .4f, 1f);
-            if (!under || s.y >= rf.y + MinClearance) continue;
-            smoothed[i] = new Vector3(s.x, rf.y + MinClearance, s.z); st.Raised++;
+            var s = smoothed[i];
+            if (!FloorAt(s, s.y, out var floorBelow, .4f, 1f) || s.y >= floorBelow.y + MinClearance) continue;
+            smoothed[i] = new Vector3(s.x, floorBelow.y + MinClearance, s.z); st.Raised++;
         }
         var final = new List<Vector3>(smoothed.Count + 16);
         // The first point is kept as it is; AddClear appends each later point, with any fill-in
@@ -274,8 +274,8 @@ public static class SurfaceLine
             // height.
             var mid = (a + b) * .5f;
             // a chord that still cuts after max depth is simply accepted
-            if (FloorAt(mid, Mathf.Max(a.y, b.y), out var _mf, .4f, 1.5f) && mid.y < _mf.y + MinClearance)
-            { mid.y = _mf.y + MinClearance; }
+            if (FloorAt(mid, Mathf.Max(a.y, b.y), out var midFloor, .4f, 1.5f) && mid.y < midFloor.y + MinClearance)
+            { mid.y = midFloor.y + MinClearance; }
             st.Split++;
             // The first half is recursed first, so points are appended in path order; a is never
             // appended because it is already the list's last point.
