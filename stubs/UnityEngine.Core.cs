@@ -15,6 +15,11 @@ namespace UnityEngine
         public static Vector3 zero => default;
         public static Vector3 up => new Vector3(0, 1, 0);
         public static Vector3 down => new Vector3(0, -1, 0);
+        public float this[int index]
+        {
+            get => index == 0 ? x : index == 1 ? y : z;
+            set { if (index == 0) x = value; else if (index == 1) y = value; else z = value; }
+        }
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
         public Vector3 normalized => this / magnitude;

@@ -45,10 +45,7 @@ namespace UnityEngine
             int axis = 0;
             for (int i = 0; i < 3; i++)
             {
-                float o = i == 0 ? origin.x : i == 1 ? origin.y : origin.z;
-                float d = i == 0 ? dir.x : i == 1 ? dir.y : dir.z;
-                float lo = i == 0 ? b.min.x : i == 1 ? b.min.y : b.min.z;
-                float hi = i == 0 ? b.max.x : i == 1 ? b.max.y : b.max.z;
+                float o = origin[i], d = dir[i], lo = b.min[i], hi = b.max[i];
                 if (Math.Abs(d) < 1e-9f) { if (o < lo || o > hi) return false; continue; }
                 float t1 = (lo - o) / d, t2 = (hi - o) / d;
                 if (t1 > t2) (t1, t2) = (t2, t1);
@@ -56,9 +53,9 @@ namespace UnityEngine
                 tFar = Math.Min(tFar, t2);
             }
             if (tNear > tFar || tNear < 0 || tNear > max) return false;
-            float s = -Math.Sign(axis == 0 ? dir.x : axis == 1 ? dir.y : dir.z);
-            hit = new RaycastHit { point = origin + dir * tNear, distance = tNear, collider = this,
-                normal = new Vector3(axis == 0 ? s : 0, axis == 1 ? s : 0, axis == 2 ? s : 0) };
+            var normal = Vector3.zero;
+            normal[axis] = -Math.Sign(dir[axis]);
+            hit = new RaycastHit { point = origin + dir * tNear, distance = tNear, collider = this, normal = normal };
             return true;
         }
     }
