@@ -108,7 +108,7 @@ public sealed class Host
         go.transform.position = lo + half;
         Collider col;
         Mesh mesh = null;
-        if (t[0] == "box") col = go.AddComponent<BoxCollider>();
+        if (t[0] == "box") { var box = go.AddComponent<BoxCollider>(); box.size = hi - lo; col = box; }
         else
         {
             mesh = new Mesh { name = t[1] };
@@ -118,7 +118,6 @@ public sealed class Host
             col = go.AddComponent<MeshCollider>();
             ((MeshCollider)col).sharedMesh = mesh;
         }
-        if (col is BoxCollider box) box.size = hi - lo;
         foreach (var flag in t.Skip(9))
             switch (flag)
             {
